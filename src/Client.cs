@@ -173,6 +173,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
                 _logger.Information($"_waitForResultAsync call invoke {call.Method.Name}  with parameters {sbParams}. Waiting for the result was unsuccessful. Cancelation token requested");
                 res.success = false;
                 res.detail = "Cancelation token requested";
+                timeouted = false;
                 break;
             }
 
@@ -205,8 +206,8 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
         }while( DateTime.Now - startWaiting < maxWaitTime);
 
 
-        // Both exits from the loop reach this branch, the elapsed limit and the cancellation
-        // break, and both return success false.
+        // Only the elapsed limit reaches this branch; the cancellation break clears timeouted and
+        // returns its own detail below. Both return success false.
         if(timeouted){
             // připadne jen timout caka na to dlouho a termial na to proste nemuze cekat nekonecnej cas
             _logger.Error($"_waitForResultAsync call invoke {call.Method.Name} with parameters {sbParams}. Waiting timeout after {(DateTime.Now - startWaiting).TotalMinutes} mins.");

@@ -161,4 +161,12 @@ public class ClientTests(ServerFixture fixture) : IClassFixture<ServerFixture>
         Assert.Equal("audio is not a WAV file", failed.error);
         Assert.Empty(failed.ToTerms());
     }
+
+    [Fact]
+    public async Task Waiting_with_a_cancelled_token_reports_the_cancellation()
+    {
+        var result = await client.TranscribeAudioFileWaitForResultAsync(fixture.TwoTones, "en", TimeSpan.FromMinutes(1), new CancellationToken(true));
+
+        Assert.Equal((false, "Cancelation token requested"), (result.success, result.detail));
+    }
 }

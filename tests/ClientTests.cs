@@ -30,8 +30,15 @@ public class ServerFixture : IAsyncLifetime
         writer.Write("RIFF"u8);
         writer.Write(36 + 2 * samples.Length);
         writer.Write("WAVEfmt "u8);
-        foreach (var value in new[] { 16, 1 | 1 << 16, 16000, 32000, 2 | 16 << 16 })
-            writer.Write(value);
+        // The fmt chunk: its size, PCM, one channel, the sample rate, bytes a second, bytes a frame
+        // and bits a sample.
+        writer.Write(16);
+        writer.Write((short)1);
+        writer.Write((short)1);
+        writer.Write(16000);
+        writer.Write(32000);
+        writer.Write((short)2);
+        writer.Write((short)16);
         writer.Write("data"u8);
         writer.Write(2 * samples.Length);
         foreach (var sample in samples)

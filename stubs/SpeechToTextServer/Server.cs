@@ -155,10 +155,13 @@ public static class Server
         if (wav.Length < 12 || Encoding.ASCII.GetString(wav, 0, 4) != "RIFF" || Encoding.ASCII.GetString(wav, 8, 4) != "WAVE")
             throw new InvalidDataException("audio is not a WAV file");
         int format = 0, channels = 0, rate = 0, bits = 0, pos = 12;
-        for (; pos + 8 <= wav.Length && Encoding.ASCII.GetString(wav, pos, 4) != "data"; pos += 8 + (int)BitConverter.ToUInt32(wav, pos + 4) + (wav[pos + 4] & 1))
+        // Chunks follow the header as a 4-letter id, a size and a body padded to an even length.
+        while (pos + 8 <= wav.Length && Encoding.ASCII.GetString(wav, pos, 4) != "data")
         {
             if (Encoding.ASCII.GetString(wav, pos, 4) == "fmt " && pos + 24 <= wav.Length)
                 (format, channels, rate, bits) = (BitConverter.ToInt16(wav, pos + 8), BitConverter.ToInt16(wav, pos + 10), BitConverter.ToInt32(wav, pos + 12), BitConverter.ToInt16(wav, pos + 22));
+            var size = (int)BitConverter.ToUInt32(wav, pos + 4);
+            pos += 8 + size + (size & 1);
         }
         if (pos + 8 > wav.Length)
             throw new InvalidDataException("WAV file has no data chunk");

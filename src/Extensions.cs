@@ -27,7 +27,7 @@ public static class Extensions
         if (data?.result == null)
             return Enumerable.Empty<Term>();
 
-        if (!data.result.segments.Any())
+        if (data.result.segments == null || !data.result.segments.Any())
             return Enumerable.Empty<Term>();
 
         // Each segment becomes one Term: start cast to decimal as Timestamp, speaker copied, text

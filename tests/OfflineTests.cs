@@ -81,5 +81,6 @@ public class OfflineTests
         Assert.Equal((1.5m, "S1", "one"), (terms[0].Timestamp, terms[0].Speaker, terms[0].Value));
         Assert.Equal((3m, null, "two"), (terms[1].Timestamp, terms[1].Speaker, terms[1].Value));
         Assert.Empty(new TaskResult { status = "failed" }.ToTerms());
+        Assert.Empty(new TaskResult { status = "completed", result = new TaskResult.Result() }.ToTerms());
     }
 }

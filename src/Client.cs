@@ -262,7 +262,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
                 
                 // Reached only after the last attempt: a server error status returns the exception
                 // text as the message.
-                if((ex.HttpStatusNumber) >= 500)
+                if(ex.HttpStatusNumber >= 500)
                 {
                     // server side internal error
                     if (throwException) throw;
@@ -273,7 +273,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
                 // For 4xx statuses, the response body is parsed as a TaskQueued to recover the
                 // server's detail; if the parse fails or detail is null, the exception message is
                 // used instead.
-                if((ex.HttpStatusNumber) >= 400)
+                if(ex.HttpStatusNumber >= 400)
                 {
                     // usually bad arguments
                     // try deserial
@@ -377,7 +377,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
                     continue;
                 }
 
-                if ((ex.HttpStatusNumber) >= 500)
+                if (ex.HttpStatusNumber >= 500)
                 {
                     // server side internal error
                     if (throwException) throw;
@@ -387,7 +387,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
                 
                 // The server's JSON detail is preferred over the exception text when the body
                 // parses.
-                if((ex.HttpStatusNumber) >= 400)
+                if(ex.HttpStatusNumber >= 400)
                 {
                     // usually bad arguments
                     TaskQueued? queued = null;
@@ -440,7 +440,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
 
             // A missing status code counts as 0, so failures with no response fall through to the
             // final return.
-            if ((((int?)ex.StatusCode ?? 0)) >= 500)
+            if (((int?)ex.StatusCode ?? 0) >= 500)
             {
                 // server side internal error
                 if (throwException) throw;
@@ -448,7 +448,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
 
 
             }
-            if ((((int?)ex.StatusCode ?? 0)) >= 400)
+            if (((int?)ex.StatusCode ?? 0) >= 400)
             {
                 if (throwException) throw;
                 return new TaskResult() { success = false };
@@ -481,7 +481,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
         catch (HttpRequestException ex)
         {
 
-            if ((((int?)ex.StatusCode ?? 0)) >= 500)
+            if (((int?)ex.StatusCode ?? 0) >= 500)
             {
                 // server side internal error
                 if (throwException) throw;
@@ -489,7 +489,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
 
 
             }
-            if ((((int?)ex.StatusCode ?? 0)) >= 400)
+            if (((int?)ex.StatusCode ?? 0) >= 400)
             {
                 if (throwException) throw;
                 return new TaskList();

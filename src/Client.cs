@@ -156,7 +156,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
         // The queue failure text, taken from the server's error detail or from the exception,
         // becomes this result's detail.
         if(!tq.success){
-            _logger.Error($"_waitForResultAsync call invoke {call.Method.Name}  with parameters {sbParams}. Task creation on VoiceToText failed with error {tq?.message}");
+            _logger.Error($"_waitForResultAsync call invoke {call.Method.Name}  with parameters {sbParams}. Task creation on VoiceToText failed with error {tq.message}");
             res.detail = tq.message;
             return res;
         }       
@@ -181,7 +181,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
             // wait with no retry.
             var call_res = await GetTasksResultAsync(tq.identifier);
             if( !call_res.success ){
-                _logger.Information($"_waitForResultAsync call invoke {call.Method.Name}  with parameters {sbParams}. Waiting for the result was unsuccessful. Success=false from VoiceToText engine. Reason {call_res?.error} {call_res?.detail}");
+                _logger.Information($"_waitForResultAsync call invoke {call.Method.Name}  with parameters {sbParams}. Waiting for the result was unsuccessful. Success=false from VoiceToText engine. Reason {call_res.error} {call_res.detail}");
                 // vratit  jak je
                 return call_res;
             }
@@ -245,7 +245,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
             {
                 
                 tries++;
-                TaskQueued queued = await Simple.PostAsync<TaskQueued>($"{BaseUri?.ToString()}speech-to-text?{options.ToQueryString()}", content, customTimeout: Timeout);
+                TaskQueued queued = await Simple.PostAsync<TaskQueued>($"{BaseUri}speech-to-text?{options.ToQueryString()}", content, customTimeout: Timeout);
                 // success is set here by the client and is not read from the server's reply.
                 queued.success = true;
             
@@ -430,7 +430,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
         try
         {
 
-            var res = await Simple.GetAsync<TaskResult>($"{BaseUri?.ToString()}task/{taskId}", customTimeout: Timeout);            
+            var res = await Simple.GetAsync<TaskResult>($"{BaseUri}task/{taskId}", customTimeout: Timeout);            
             res.success = true;
             return res;
 
@@ -475,7 +475,7 @@ public class Client(Uri baseUri, TimeSpan timeout, int maxTries)
         try
         {
 
-            return await Simple.GetAsync<TaskList>($"{BaseUri?.ToString()}task/all", customTimeout: Timeout);
+            return await Simple.GetAsync<TaskList>($"{BaseUri}task/all", customTimeout: Timeout);
             
         }
         catch (HttpRequestException ex)
